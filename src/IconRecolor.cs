@@ -85,7 +85,7 @@ namespace ScrollOfEscape
 
                     // With radius 6, a gap of 1 pixel gives proximity 0.857 and glow 0.62, and a
                     // gap of 6 gives glow 0.017.
-                    float proximity = 1f - (float)Math.Sqrt(nearest) / (radius + 1);
+                    float proximity = Math.Max(0f, 1f - (float)Math.Sqrt(nearest) / (radius + 1));
                     float glow = proximity * proximity * 0.85f;
                     float original = cover[p] / 255f;
                     // The existing pixel is composited over the glow, and the guard below avoids
