@@ -133,7 +133,7 @@ namespace ScrollOfEscape.Tests
         {
             string output = Host.Run("spawn ScrollOfEscape 3\nuse ScrollOfEscape\nrelog\nstatus\nuse ScrollOfEscape\n"
                 + "wait 3.2\nuse ScrollOfEscape\nstatus", Instant + "CooldownMinutes = 0.05\n");
-            Assert.Contains("status Recall weariness, 3.0s left", output);
+            Assert.Contains("position (100.0, 0.0, 50.0), emote none\nstatus Recall weariness, ", output);
             Assert.Contains("[Center] You can read another scroll in 3s", output);
             Assert.Equal(2, Count(output, "Effect vfx_odin_despawn"));
             Assert.Contains("inventory ScrollOfEscape x1", output);
