@@ -195,8 +195,7 @@ namespace Jotunn.Managers
 
         public GameObject GetPrefab(string name)
         {
-            CustomItem custom = ItemManager.Instance.Items.Find(item => item.ItemPrefab.name == name);
-            return custom != null ? custom.ItemPrefab : ZNetScene.instance.GetPrefab(name);
+            return ZNetScene.instance.GetPrefab(name);
         }
 
         public static class Cache
