@@ -190,9 +190,6 @@ namespace ScrollOfEscape.Example
                 case "setkey":
                     ZoneSystem.instance.SetGlobalKey(args[0], args.Length > 1 ? args[1] : "");
                     break;
-                case "removekey":
-                    ZoneSystem.instance.RemoveGlobalKey(args[0]);
-                    break;
                 case "event":
                 case "stopevent":
                     RandEventSystem.instance.m_bossEvent = command == "event" ? new RandomEvent() : null;

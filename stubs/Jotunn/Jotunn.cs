@@ -237,7 +237,6 @@ namespace Jotunn.Managers
 
             foreach (CustomStatusEffect statusEffect in statusEffects)
             {
-                ObjectDB.instance.m_StatusEffects.Add(statusEffect.StatusEffect);
                 Main.Logger.LogInfo("Registered status effect " + statusEffect.StatusEffect.name);
             }
 

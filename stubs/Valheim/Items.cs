@@ -144,7 +144,6 @@ public class ObjectDB
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
-    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
 
     public GameObject GetItemPrefab(string name)
     {

@@ -23,11 +23,6 @@ public class ZoneSystem
         m_globalKeys[name] = value;
     }
 
-    public void RemoveGlobalKey(string name)
-    {
-        m_globalKeys.Remove(name);
-    }
-
     public bool GetGlobalKey(string name)
     {
         return m_globalKeys.ContainsKey(name);
