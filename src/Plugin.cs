@@ -581,10 +581,10 @@ namespace ScrollOfEscape
                 return;
             }
 
-            double ready = CooldownRemaining(player);
-            if (ready > 0)
+            double remaining = CooldownRemaining(player);
+            if (remaining > 0)
             {
-                Say(player, "$msg_scrollofescape_cooldown " + RecallRules.FormatDuration(ready));
+                Say(player, "$msg_scrollofescape_cooldown " + RecallRules.FormatDuration(remaining));
                 return;
             }
 
@@ -607,7 +607,7 @@ namespace ScrollOfEscape
             // current effect setting.
             ChannelEffect.m_startEffects = Effects(Plugin.ChannelEffects.Value, attach: true);
 
-            StatusEffect started = seman(player).AddStatusEffect(ChannelEffect);
+            StatusEffect started = StatusEffects(player).AddStatusEffect(ChannelEffect);
             if (started == null)
             {
                 return;
@@ -633,7 +633,7 @@ namespace ScrollOfEscape
         {
             // A recall that is finished or interrupted counts as none, so the next read starts a
             // fresh one.
-            if (!(seman(player).GetStatusEffect(ChannelEffect.NameHash()) is RecallEffect effect) || effect.IsDone())
+            if (!(StatusEffects(player).GetStatusEffect(ChannelEffect.NameHash()) is RecallEffect effect) || effect.IsDone())
             {
                 return null;
             }
@@ -859,7 +859,7 @@ namespace ScrollOfEscape
             // when no time is left it gets a tiny TTL so it ends at once.
             float ttl = seconds > 0d ? (float)seconds : 0.001f;
 
-            StatusEffect existing = seman(player).GetStatusEffect(CooldownEffect.NameHash());
+            StatusEffect existing = StatusEffects(player).GetStatusEffect(CooldownEffect.NameHash());
             if (existing != null)
             {
                 existing.m_ttl = ttl;
@@ -873,7 +873,7 @@ namespace ScrollOfEscape
                 return;
             }
 
-            StatusEffect started = seman(player).AddStatusEffect(CooldownEffect);
+            StatusEffect started = StatusEffects(player).AddStatusEffect(CooldownEffect);
             if (started != null)
             {
                 started.m_ttl = ttl;
@@ -888,7 +888,7 @@ namespace ScrollOfEscape
             }
         }
 
-        private static SEMan seman(Player player)
+        private static SEMan StatusEffects(Player player)
         {
             return player.GetSEMan();
         }
