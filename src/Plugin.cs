@@ -151,17 +151,14 @@ namespace ScrollOfEscape
 
         private static Sprite LoadSprite(string file)
         {
-            Sprite result;
             using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream("ScrollOfEscape." + file))
             using (var buffer = new MemoryStream())
             {
                 stream.CopyTo(buffer);
                 Texture2D texture = AssetUtils.LoadImage(buffer.ToArray());
-                result = Sprite.Create(texture,
+                return Sprite.Create(texture,
                     new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
             }
-
-            return result;
         }
 
         private static void AddLocalization()
